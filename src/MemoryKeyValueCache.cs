@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+
+namespace Pulse.Caching
+{
+	/// <summary>
+	/// In-process store; every access to the dictionary is guarded by locking it.
+	/// </summary>
+	public class MemoryKeyValueCache : IKeyValueCache
+	{
+	    private IDictionary<string, CacheEntry> _data = new Dictionary<string,CacheEntry>();
+
+
+		public void Add(string key, byte[] data, int ttl)
+		{
+			lock (_data)
+			{
+				try 
+				{	
+					_data.Add(key, new CacheEntry(data, ttl));
+				}
+                catch (ArgumentException)
+                {
+                    // A duplicate key makes Dictionary.Add throw, which is mapped to the same
+                    // exception the Couchbase store uses.
+                    throw new ItemNotAddedException();
+                }
+			}
+		}
+
+		public void Set(string key, byte[] data, int ttl)
+		{
+			lock (_data)
+			{
+                _data[key] = new CacheEntry(data, ttl);
+			}
+		}
+
+		public ArraySegment<byte> Get(string key)
+		{
+			try
+			{
+		        lock (_data)
+		        {
+		            // A missing key yields a default segment with a null Array.
+		            return _data[key].Value;
+		        }
+			}
+			catch (KeyNotFoundException)
+            {
+                return new ArraySegment<byte>();
+		    }
+		}
+
+        public long Increment(string key)
+        {
+            lock (_data)
+		    {
+                // Get takes the same lock again; Monitor is reentrant so this does not deadlock,
+                // and Increment stays atomic.
+                var value = Get(key);
+                if (value.Array == null)
+                {
+                    throw new KeyNotFoundException();
+                }
+                // Needs at least 8 bytes at Offset; the value is read in machine byte order.
+                var v = BitConverter.ToInt64(value.Array, value.Offset);
+                // A ttl of 0 resets the expiry to the moment of the write.
+                Set(key, BitConverter.GetBytes(v + 1), 0);
+		        return v + 1;
+		    }
+        }
+
+        public long Decrement(string key)
+        {
+            lock (_data)
+		    {
+                var value = Get(key);
+                if (value.Array == null)
+                {
+                    throw new KeyNotFoundException();
+                }
+                var v = BitConverter.ToInt64(value.Array, value.Offset);
+                Set(key, BitConverter.GetBytes(v - 1), 0);
+		        return v - 1;			
+		    }
+        }
+
+		public void Append(string key, byte[] data)
+		{
+			lock (_data)
+			{
+                // Throws KeyNotFoundException when the key is absent, matching the Couchbase
+                // store.
+                var items = _data[key];
+                var l = items.Value.Count;
+                // Growth doubles capacity, so repeated appends cost amortised linear copying.
+                var item = items.Resize(data.Length + l);
+
+                Array.Copy(data, 0, item._data, l, data.Length);
+                _data[key] = item;
+			}
+		}
+
+		/// <summary>
+		/// Value is the live window over _data; _data may be larger than Value.Count after Resize.
+		/// </summary>
+		private class CacheEntry
+		{
+			public DateTime ExpirationUtc;
+            public ArraySegment<byte> Value;
+
+            internal byte[] _data;
+
+		    public CacheEntry(byte[] data, int ttl)
+		    {
+		        _data = data;
+		        Value = new ArraySegment<byte>(_data);
+		        ExpirationUtc = DateTime.UtcNow.AddSeconds(ttl);
+		    }
+
+            public CacheEntry()
+		    {
+		    }
+
+		    public CacheEntry Resize(int length)
+		    {
+                // The new entry starts by sharing the old buffer; Array.Resize allocates a fresh
+                // one only when capacity is short.
+                var cache = new CacheEntry();
+                cache._data = this.Value.Array;
+               
+                cache.Value = this.Value;
+		        cache.ExpirationUtc = this.ExpirationUtc;
+
+                while (cache._data.Length < length)
+                {
+                    // Growing to at least double, e.g. capacity 8 needing 9 grows to 16.
+                    Array.Resize(ref cache._data, Math.Max(length, cache._data.Length * 2));
+                }
+
+                cache.Value = new ArraySegment<byte>(cache._data, 0, length);
+
+                return cache;
+            }
+
+            
+		}
+
+		public List<ArraySegment<byte>> MultiGet(string[] keys)
+		{
+           
+		    var l = new List<ArraySegment<byte>>(keys.Length);
+            lock (_data)
+            {
+                foreach (var key in keys)
+                {
+                    try
+                    {
+                        l.Add(_data[key].Value);
+                    } catch (KeyNotFoundException)
+                    {
+                        l.Add(new ArraySegment<byte>());
+                    }
+                }
+            }
+		    return l;
+		}
+	}
+}
