@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using Xunit;
+
+namespace Pulse.Caching.Tests
+{
+	public class MemoryKeyValueCacheTests
+	{
+		private readonly MemoryKeyValueCache _cache = new MemoryKeyValueCache();
+
+		[Fact]
+		public void AddSetGetAndMultiGet()
+		{
+			_cache.Add("a", new byte[] { 1 }, 0);
+			_cache.Set("b", new byte[] { 2 }, 0);
+			_cache.Set("b", new byte[] { 3 }, 0);
+
+			Assert.Equal(new byte[] { 1 }, _cache.Get("a").ToArray());
+			var values = _cache.MultiGet(new[] { "b", "missing", "a" });
+			Assert.Equal(new byte[] { 3 }, values[0].ToArray());
+			Assert.Null(values[1].Array);
+			Assert.Equal(new byte[] { 1 }, values[2].ToArray());
+			Assert.Throws<ItemNotAddedException>(() => _cache.Add("a", new byte[] { 4 }, 0));
+		}
+
+		[Fact]
+		public void AppendGrowsValuePastItsCapacity()
+		{
+			_cache.Set("k", new byte[] { 1, 2 }, 0);
+			_cache.Append("k", new byte[] { 3 });
+			_cache.Append("k", new byte[] { 4, 5, 6 });
+			_cache.Append("k", new byte[] { 7 });
+
+			Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7 }, _cache.Get("k").ToArray());
+		}
+
+		[Fact]
+		public void IncrementAndDecrementCounter()
+		{
+			_cache.Set("n", BitConverter.GetBytes(5L), 0);
+
+			Assert.Equal(6, _cache.Increment("n"));
+			Assert.Equal(5, _cache.Decrement("n"));
+			Assert.Equal(4, _cache.Decrement("n"));
+			Assert.Equal(4, BitConverter.ToInt64(_cache.Get("n").ToArray()));
+		}
+
+		[Fact]
+		public void MissingKeyThrowsOnAppendAndIncrement()
+		{
+			Assert.Throws<KeyNotFoundException>(() => _cache.Append("missing", new byte[] { 1 }));
+			Assert.Throws<KeyNotFoundException>(() => _cache.Increment("missing"));
+		}
+	}
+}
