@@ -14,16 +14,7 @@ namespace Pulse.Caching.Tests
 		[Fact]
 		public void AddSetGetAndMultiGet()
 		{
-			_cache.Add("a", new byte[] { 1 }, 0);
-			_cache.Set("b", new byte[] { 2 }, 0);
-			_cache.Set("b", new byte[] { 3 }, 0);
-
-			Assert.Equal(new byte[] { 1 }, _cache.Get("a").ToArray());
-			var values = _cache.MultiGet("b", "missing", "a");
-			Assert.Equal(new byte[] { 3 }, values[0].ToArray());
-			Assert.Null(values[1].Array);
-			Assert.Equal(new byte[] { 1 }, values[2].ToArray());
-			Assert.Throws<ItemNotAddedException>(() => _cache.Add("a", new byte[] { 4 }, 0));
+			MemoryKeyValueCacheTests.CheckAddSetGetAndMultiGet(_cache);
 		}
 
 		[Fact]
