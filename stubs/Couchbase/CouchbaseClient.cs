@@ -113,14 +113,15 @@ namespace Couchbase
 		{
 			lock (_output)
 			{
-				var reply = Call(command + key + " " + delta, null);
+				var request = command + key + " " + delta;
+				var reply = Call(request, null);
 				if (reply == "NOT_FOUND")
 				{
 					if (Store(StoreMode.Add, key, Encoding.ASCII.GetBytes(defaultValue.ToString()), TimeSpan.Zero))
 					{
 						return defaultValue;
 					}
-					reply = Call(command + key + " " + delta, null);
+					reply = Call(request, null);
 				}
 				return ulong.TryParse(reply, out var value) ? value : defaultValue;
 			}
