@@ -41,10 +41,6 @@ namespace Pulse.Caching
 			config.BucketPassword = "";
 			config.Urls.Add(new Uri("http://localhost:8091/pools/default"));
 			_client = new CouchbaseClient(config);
-
-			// Every new instance empties the whole bucket, so constructing one discards data
-			// written by any earlier instance.
-			_client.FlushAll();
 		}
 
 		public void Add(string key, byte[] data, int ttl)

@@ -17,6 +17,7 @@ namespace Pulse.Caching
 		{
 			lock (_data)
 			{
+				RemoveIfExpired(key);
 				try 
 				{	
 					_data.Add(key, new CacheEntry(data, ttl));
@@ -44,7 +45,8 @@ namespace Pulse.Caching
 			{
 		        lock (_data)
 		        {
-		            // A missing key yields a default segment with a null Array.
+		            RemoveIfExpired(key);
+		            // A missing or expired key yields a default segment with a null Array.
 		            return _data[key].Value;
 		        }
 			}
@@ -67,8 +69,8 @@ namespace Pulse.Caching
                 }
                 // Needs at least 8 bytes at Offset; the value is read in machine byte order.
                 var v = BitConverter.ToInt64(value.Array, value.Offset);
-                // A ttl of 0 resets the expiry to the moment of the write.
-                Set(key, BitConverter.GetBytes(v + 1), 0);
+                // Keeps the earlier expiry, as the Couchbase store does.
+                _data[key] = new CacheEntry(BitConverter.GetBytes(v + 1), 0) { ExpirationUtc = _data[key].ExpirationUtc };
 		        return v + 1;
 		    }
         }
@@ -83,7 +85,7 @@ namespace Pulse.Caching
                     throw new KeyNotFoundException();
                 }
                 var v = BitConverter.ToInt64(value.Array, value.Offset);
-                Set(key, BitConverter.GetBytes(v - 1), 0);
+                _data[key] = new CacheEntry(BitConverter.GetBytes(v - 1), 0) { ExpirationUtc = _data[key].ExpirationUtc };
 		        return v - 1;			
 		    }
         }
@@ -92,6 +94,7 @@ namespace Pulse.Caching
 		{
 			lock (_data)
 			{
+                RemoveIfExpired(key);
                 // Throws KeyNotFoundException when the key is absent, matching the Couchbase
                 // store.
                 var items = _data[key];
@@ -118,7 +121,8 @@ namespace Pulse.Caching
 		    {
 		        _data = data;
 		        Value = new ArraySegment<byte>(_data);
-		        ExpirationUtc = DateTime.UtcNow.AddSeconds(ttl);
+		        // A ttl of 0 never expires, as in the Couchbase store.
+		        ExpirationUtc = ttl == 0 ? DateTime.MaxValue : DateTime.UtcNow.AddSeconds(ttl);
 		    }
 
             public CacheEntry()
@@ -157,6 +161,7 @@ namespace Pulse.Caching
             {
                 foreach (var key in keys)
                 {
+                    RemoveIfExpired(key);
                     try
                     {
                         l.Add(_data[key].Value);
@@ -167,6 +172,18 @@ namespace Pulse.Caching
                 }
             }
 		    return l;
+		}
+
+		/// <summary>
+		/// Drops the entry of key once its expiry has passed, so it reads as missing. Call it
+		/// holding the lock on _data.
+		/// </summary>
+		private void RemoveIfExpired(string key)
+		{
+			if (_data.TryGetValue(key, out var entry) && entry.ExpirationUtc <= DateTime.UtcNow)
+			{
+				_data.Remove(key);
+			}
 		}
 	}
 }

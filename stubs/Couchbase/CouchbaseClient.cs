@@ -51,11 +51,6 @@ namespace Couchbase
 			_input = new BufferedStream(_output);
 		}
 
-		public void FlushAll()
-		{
-			Call("flush_all", null);
-		}
-
 		public bool Store(StoreMode mode, string key, object value, TimeSpan validFor)
 		{
 			var command = mode == StoreMode.Add ? "add " : "set ";

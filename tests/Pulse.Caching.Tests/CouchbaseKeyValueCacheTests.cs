@@ -4,8 +4,7 @@ using Xunit;
 namespace Pulse.Caching.Tests
 {
 	/// <summary>
-	/// Needs the stand-in server of stubs/couchbase-server.sh. All in one class, so the tests run
-	/// one after another: each new CouchbaseKeyValueCache empties the server.
+	/// Needs the stand-in server of stubs/couchbase-server.sh; each test uses its own keys.
 	/// </summary>
 	public class CouchbaseKeyValueCacheTests
 	{
@@ -15,6 +14,14 @@ namespace Pulse.Caching.Tests
 		public void AddSetGetAndMultiGet()
 		{
 			MemoryKeyValueCacheTests.CheckAddSetGetAndMultiGet(_cache);
+		}
+
+		[Fact]
+		public void NewInstanceKeepsStoredData()
+		{
+			_cache.Set("kept", new byte[] { 1 }, 0);
+
+			Assert.Equal(new byte[] { 1 }, new CouchbaseKeyValueCache().Get("kept").ToArray());
 		}
 
 		[Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Xunit;
 
 namespace Pulse.Caching.Tests
@@ -58,6 +59,25 @@ namespace Pulse.Caching.Tests
 		{
 			Assert.Throws<KeyNotFoundException>(() => _cache.Append("missing", new byte[] { 1 }));
 			Assert.Throws<KeyNotFoundException>(() => _cache.Increment("missing"));
+		}
+
+		[Fact]
+		public void ExpiredKeyReadsAsMissing()
+		{
+			foreach (var key in new[] { "get", "multi", "append", "add" })
+			{
+				_cache.Set(key, new byte[] { 1 }, 1);
+			}
+			_cache.Set("count", BitConverter.GetBytes(1L), 1);
+			_cache.Increment("count");
+			Thread.Sleep(1100);
+
+			Assert.Null(_cache.Get("get").Array);
+			Assert.Null(_cache.MultiGet(new[] { "multi" })[0].Array);
+			Assert.Throws<KeyNotFoundException>(() => _cache.Append("append", new byte[] { 2 }));
+			_cache.Add("add", new byte[] { 3 }, 0);
+			Assert.Equal(new byte[] { 3 }, _cache.Get("add").ToArray());
+			Assert.Throws<KeyNotFoundException>(() => _cache.Increment("count"));
 		}
 	}
 }
