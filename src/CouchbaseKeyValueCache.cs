@@ -83,12 +83,12 @@ namespace Pulse.Caching
 			}
 		}
 
-		public List<ArraySegment<byte>> MultiGet(params string[] key)
+		public List<ArraySegment<byte>> MultiGet(params string[] keys)
 		{
-			var data = _client.Get(key);
+			var data = _client.Get(keys);
 
             var l = new List<ArraySegment<byte>>();
-		    foreach (var k in key)
+		    foreach (var k in keys)
 		    {
 		        try
 		        {

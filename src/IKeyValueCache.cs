@@ -12,7 +12,7 @@ namespace Pulse.Caching
         void Set(string key, byte[] data, int ttl);
 		ArraySegment<byte> Get(string key);
 		void Append(string key, byte[] data);
-		List<ArraySegment<byte>> MultiGet(params string[] key);
+		List<ArraySegment<byte>> MultiGet(params string[] keys);
         long Increment(string key);
         long Decrement(string key);
     }
