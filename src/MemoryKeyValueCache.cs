@@ -97,13 +97,13 @@ namespace Pulse.Caching
                 RemoveIfExpired(key);
                 // Throws KeyNotFoundException when the key is absent, matching the Couchbase
                 // store.
-                var items = _data[key];
-                var l = items.Value.Count;
+                var entry = _data[key];
+                var l = entry.Value.Count;
                 // Growth doubles capacity, so repeated appends cost amortised linear copying.
-                var item = items.Resize(data.Length + l);
+                var resized = entry.Resize(data.Length + l);
 
-                Array.Copy(data, 0, item._data, l, data.Length);
-                _data[key] = item;
+                Array.Copy(data, 0, resized._data, l, data.Length);
+                _data[key] = resized;
 			}
 		}
 
@@ -133,21 +133,21 @@ namespace Pulse.Caching
 		    {
                 // The new entry starts by sharing the old buffer; Array.Resize allocates a fresh
                 // one only when capacity is short.
-                var cache = new CacheEntry();
-                cache._data = this.Value.Array;
+                var entry = new CacheEntry();
+                entry._data = this.Value.Array;
                
-                cache.Value = this.Value;
-		        cache.ExpirationUtc = this.ExpirationUtc;
+                entry.Value = this.Value;
+		        entry.ExpirationUtc = this.ExpirationUtc;
 
-                while (cache._data.Length < length)
+                while (entry._data.Length < length)
                 {
                     // Growing to at least double, e.g. capacity 8 needing 9 grows to 16.
-                    Array.Resize(ref cache._data, Math.Max(length, cache._data.Length * 2));
+                    Array.Resize(ref entry._data, Math.Max(length, entry._data.Length * 2));
                 }
 
-                cache.Value = new ArraySegment<byte>(cache._data, 0, length);
+                entry.Value = new ArraySegment<byte>(entry._data, 0, length);
 
-                return cache;
+                return entry;
             }
 
             
