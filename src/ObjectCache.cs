@@ -52,7 +52,7 @@ namespace Pulse.Caching
             }
             var a = new T();
 
-            using (var ms = new System.IO.MemoryStream(data.Array, data.Offset, data.Count))
+            using (var ms = new MemoryStream(data.Array, data.Offset, data.Count))
             {
                 a.ReadBytes(ms);
             }
@@ -75,7 +75,7 @@ namespace Pulse.Caching
                 return null;
             }
             var l = new List<T>();
-            using (var ms = new System.IO.MemoryStream(data.Array, data.Offset, data.Count))
+            using (var ms = new MemoryStream(data.Array, data.Offset, data.Count))
             {
                 var buffer = new byte[4];
                 while (ms.Read(buffer, 0, 4) > 0)
@@ -168,7 +168,7 @@ namespace Pulse.Caching
 
             var chunks = new List<ArraySegment<byte>>();
 
-            using (var ms = new System.IO.MemoryStream(data.Array, data.Offset, data.Count))
+            using (var ms = new MemoryStream(data.Array, data.Offset, data.Count))
 	        {
 	            var buffer = new byte[4];
 	            while (ms.Read(buffer, 0, 4) > 0)
@@ -203,7 +203,7 @@ namespace Pulse.Caching
                 _cache.Append(key, _zeroBytes);
 		        return;
 		    }
-			using (var ms = new System.IO.MemoryStream())
+			using (var ms = new MemoryStream())
 			{
                 ms.Write(_zeroBytes, 0, _zeroBytes.Length);
 
