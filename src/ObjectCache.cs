@@ -78,7 +78,7 @@ namespace Pulse.Caching
             using (var ms = new MemoryStream(data.Array, data.Offset, data.Count))
             {
                 var buffer = new byte[4];
-                while (ms.Read(buffer, 0, 4) > 0)
+                while (ms.Read(buffer, 0, buffer.Length) > 0)
                 {
                     var v = BitConverter.ToInt32(buffer, 0);
                     if (v > 0)
@@ -171,11 +171,11 @@ namespace Pulse.Caching
             using (var ms = new MemoryStream(data.Array, data.Offset, data.Count))
 	        {
 	            var buffer = new byte[4];
-	            while (ms.Read(buffer, 0, 4) > 0)
+	            while (ms.Read(buffer, 0, buffer.Length) > 0)
 	            {
 	                var v = BitConverter.ToInt32(buffer, 0);
 	                // Each chunk covers its prefix plus payload; a null item gives a 4-byte chunk.
-	                chunks.Add(new ArraySegment<byte>(data.Array, (int)ms.Position - 4, v + 4));
+	                chunks.Add(new ArraySegment<byte>(data.Array, (int)ms.Position - buffer.Length, v + buffer.Length));
 	                ms.Position = ms.Position + v;
 	            }
 	        }
